@@ -814,13 +814,11 @@ namespace lorrevia.com.UCS.Watch
                 m_ConnectionTimeoutSeconds = int.Parse(tempSTRX[10]);
                 m_AutoSizing_DBMaximumSize = bool.Parse(tempSTRX[11]);
                 m_DBMaximumSizeBytes = long.Parse(tempSTRX[12]);
-                // A stored size below 1 switches the data size back to automatic. Note that the
-                // log size is reset here and not the data size. It is then overwritten by slot 18
-                // whenever that slot exists.
+                // A stored size below 1 switches the data size back to automatic.
                 if (m_DBMaximumSizeBytes < 1)
                 {
                     m_AutoSizing_DBMaximumSize = true;
-                    m_LogMaximumSizeBytes = 0;
+                    m_DBMaximumSizeBytes = 0;
                 }
                 m_DBSpaceMonitorQueryCD = tempSTRX[13];
                 m_DBSpaceMonitorCommandTimeoutSeconds = int.Parse(tempSTRX[14]);
@@ -840,9 +838,8 @@ namespace lorrevia.com.UCS.Watch
                 {
                     m_WatchTransactionLog = bool.Parse(tempSTRX[16]);
                 }
-                // Slots 17 and 18 are read together, yet only the length against 18 is checked. A
-                // record with exactly 18 items would fail when slot 18 is read.
-                if (tempSTRX.Items.Length < 18)
+                // Slots 17 and 18 are read together, so both must be present.
+                if (tempSTRX.Items.Length < 19)
                 {
                     m_AutoSizing_LogMaximumSize = true;
                     m_LogMaximumSizeBytes = 0;
@@ -867,9 +864,9 @@ namespace lorrevia.com.UCS.Watch
                 {
                     m_FilterDatabases = (new BSTRX(tempSTRX[19], BSTRX.StringStyle.Plain)).Items;
                 }
-                // The guard tests against 21 but reads slot 21, so it needs at least 22 items. A
-                // value of -1 falls back to the monitor-wide command timeout.
-                if (tempSTRX.Items.Length < 21)
+                // Slot 21 needs at least 22 items. A value of -1 falls back to the monitor-wide
+                // command timeout.
+                if (tempSTRX.Items.Length < 22)
                 {
                     m_GetAllDBCommandTimeoutSeconds = (-1);
                 }

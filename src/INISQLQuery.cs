@@ -93,10 +93,9 @@ namespace lorrevia.com.UCS.Watch
                 }
                 return m_Querys;
             }
-            // This setter writes m_QueryString directly and does not clear m_Querys, so a
-            // previously cached split stays until QueryString changes. Each line is split on ';'
-            // without regard to quotes, so a quoted ';' is split too. For example, "a;b" becomes
-            // "a;b;".
+            // This setter writes m_QueryString directly and clears the cached split. Each line is
+            // split on ';' without regard to quotes, so a quoted ';' is split too. For example,
+            // "a;b" becomes "a;b;".
             set
             {
                 StringBuilder tempSB = new StringBuilder();
@@ -110,6 +109,7 @@ namespace lorrevia.com.UCS.Watch
                     }
                 }
                 m_QueryString = tempSB.ToString();
+                m_Querys = null;
             }
         }
 

@@ -42,7 +42,7 @@ namespace lorrevia.com.UCS.Watch
                 rowsDBName = INISQLConnection.DoingDBName;
             }
 
-            new MNTDBSpace(WatcherTypeCode.SQLServerWatchAgent, INISQLConnection.NodeID, INISQLConnection.DoingDBName, dbMaximumSizeBytes, allocateSizeBytes, usedSizeBytes).SaveUCSMonitorFile();
+            new MNTDBSpace(WatcherTypeCode.SQLServerWatchAgent, INISQLConnection.NodeID, rowsDBName, dbMaximumSizeBytes, allocateSizeBytes, usedSizeBytes).SaveUCSMonitorFile();
             new MNTDBQuery(WatcherTypeCode.SQLServerWatchAgent, INISQLConnection.NodeID, INISQLConnection.DoingDBName, INISQLConnection.DBSpaceMonitorQueryCD, queryString, resultCount, accessMilliSeconds, String.Empty).SaveUCSMonitorFile();
         }
 

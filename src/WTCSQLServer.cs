@@ -136,9 +136,10 @@ namespace lorrevia.com.UCS.Watch {
                         }
                     }
                 } else {
-                    // A named database has no RDS branch here, so it takes the local server path.
                     if (iniSQLConnection.SQLHostType == SQLHostTypeCode.Azure_SQLServer) {
                         doAzureWatch(iniSQLConnection);
+                    } else if (iniSQLConnection.SQLHostType == SQLHostTypeCode.RDS_SQLServer) {
+                        doRDSWatch(iniSQLConnection);
                     } else {
                         doSQLServerWatch(iniSQLConnection);
                     }
