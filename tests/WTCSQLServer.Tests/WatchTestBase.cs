@@ -20,6 +20,7 @@ namespace lorrevia.com.UCS.Watch.Tests {
     public class MonitorRecord {
         public string Kind { get; set; }
         public string WatcherType { get; set; }
+        public string NodeID { get; set; }
         public string DBName { get; set; }
         public long MaximumBytes { get; set; }
         public long AllocatedBytes { get; set; }
