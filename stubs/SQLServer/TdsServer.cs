@@ -54,7 +54,12 @@ namespace SQLServerStandIn {
                 lock (m_Clients) {
                     m_Clients.Add(tempClient);
                 }
-                new Thread(() => new TdsSession(this, tempClient).Run()) { IsBackground = true }.Start();
+                new Thread(() => {
+                    new TdsSession(this, tempClient).Run();
+                    lock (m_Clients) {
+                        m_Clients.Remove(tempClient);
+                    }
+                }) { IsBackground = true }.Start();
             }
         }
 
