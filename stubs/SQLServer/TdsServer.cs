@@ -264,14 +264,12 @@ namespace SQLServerStandIn {
 
             if (tempUserCD != m_Server.UserCD || Encoding.Unicode.GetString(tempPasswordBytes) != m_Server.Password) {
                 doError(inWriter, 18456, 1, 14, "Login failed for user '" + tempUserCD + "'.");
-                doDone(inWriter, c_DoneError, 0);
                 return false;
             }
             string tempPath = m_Server.GetDBFilePath(tempDBName);
             bool tempIsMaster = string.Compare(tempDBName, "master", true) == 0;
             if (!tempIsMaster && !File.Exists(tempPath)) {
                 doError(inWriter, 4060, 1, 11, "Cannot open database \"" + tempDBName + "\" requested by the login. The login failed.");
-                doDone(inWriter, c_DoneError, 0);
                 return false;
             }
             m_Connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tempPath, Mode = tempIsMaster ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
@@ -304,7 +302,6 @@ namespace SQLServerStandIn {
             ushort tempNameLength = tempReader.ReadUInt16();
             if (tempNameLength != 0xFFFF || tempReader.ReadUInt16() != c_ProcIDExecuteSQL) {
                 doError(inWriter, 2812, 62, 16, "Only sp_executesql is supported.");
-                doDone(inWriter, c_DoneError, 0);
                 return;
             }
             tempReader.ReadUInt16();
@@ -353,7 +350,6 @@ namespace SQLServerStandIn {
             Match tempThrow = s_Throw.Match(inSQL);
             if (tempThrow.Success) {
                 doError(inWriter, int.Parse(tempThrow.Groups[1].Value), byte.Parse(tempThrow.Groups[3].Value), 16, tempThrow.Groups[2].Value.Replace("''", "'"));
-                doDone(inWriter, c_DoneError, 0);
                 return;
             }
             string tempSQL = s_LogSpace.Replace(inSQL, "SELECT database_name AS [Database Name], log_size_mb AS [Log Size (MB)], log_space_used_percent AS [Log Space Used (%)], status AS [Status] FROM sqlperf_logspace");
@@ -381,7 +377,6 @@ namespace SQLServerStandIn {
                 }
             } catch (SqliteException e) {
                 doError(inWriter, e.Message.Contains("no such table") ? 208 : 50000, 1, 16, e.Message);
-                doDone(inWriter, c_DoneError, 0);
             }
         }
 
@@ -439,6 +434,9 @@ namespace SQLServerStandIn {
             doToken(inWriter, 0xE3, w => { w.Write(inType); inValues(w); });
         }
 
+        /// <summary>
+        /// Writes the error and the DONE that ends the failed request.
+        /// </summary>
         private static void doError(BinaryWriter inWriter, int inNumber, byte inState, byte inClass, string inMessage) {
             doToken(inWriter, 0xAA, w => {
                 w.Write(inNumber);
@@ -450,6 +448,7 @@ namespace SQLServerStandIn {
                 doBVarChar(w, string.Empty);
                 w.Write(1);
             });
+            doDone(inWriter, c_DoneError, 0);
         }
 
         private static void doDone(BinaryWriter inWriter, ushort inStatus, long inRowCount) {
