@@ -245,6 +245,7 @@ namespace lorrevia.com.UCS.Watch
                 BSTRX tempSTRX = new BSTRX(value, BSTRX.StringStyle.Plain);
                 m_QueryCD = tempSTRX[0];
                 m_QueryString = tempSTRX[1];
+                m_Querys = null;
                 // A timeout of -1 is stored as is, and the getter resolves it to the monitor
                 // default.
                 m_CommandTimeoutSeconds = int.Parse(tempSTRX[2]);

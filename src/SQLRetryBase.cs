@@ -137,7 +137,7 @@ namespace lorrevia.com.UCS.Watch {
                 foreach (int errorCode in INISQLServerWatch.AzureRetryErrorCodes) {
                     if (sqlError.Number == errorCode) {
                         int retryCount = inRetryCount + 1;
-                        m_WTCSQLServer.LogWriterForWTC.WriteLogWarningMessage(3101, new string[] {m_INISQLConnection.DBName, m_INISQLConnection.DoingQueryName, retryCount.ToString(), UserException.GetSQLErrorMessage(inSqlException)});
+                        m_WTCSQLServer.LogWriterForWTC.WriteLogWarningMessage(3101, new string[] {m_INISQLConnection.DoingDBName, m_INISQLConnection.DoingQueryName, retryCount.ToString(), UserException.GetSQLErrorMessage(inSqlException)});
                         outRetryIntervalSeconds = INISQLServerWatch.AzureRetryQueryErrorIntervalSeconds;
                         return true;
                     }
