@@ -40,20 +40,20 @@ namespace lorrevia.com.UCS.Watch {
         private Nullable<bool> m_CurrentPrimary = null;
 
         public static INIWatchTask Install(INIWatchSRV inINIWatchSRV) {
-            INIWatchTask iNIWatchTask = new INIWatchTask(new INIWatchSRV().INIWatchTasks);
-            iNIWatchTask.TaskCD = c_MyTaskCD;
-            iNIWatchTask.TaskName = c_MyTaskName;
-            iNIWatchTask.ModuleType = INIWatchTask.ModuleTypeCode.UCS;
-            iNIWatchTask.WatchDLLType = INIWatchTask.WatchDLLTypeCode.WTCSQLServer;
+            INIWatchTask iniWatchTask = new INIWatchTask(new INIWatchSRV().INIWatchTasks);
+            iniWatchTask.TaskCD = c_MyTaskCD;
+            iniWatchTask.TaskName = c_MyTaskName;
+            iniWatchTask.ModuleType = INIWatchTask.ModuleTypeCode.UCS;
+            iniWatchTask.WatchDLLType = INIWatchTask.WatchDLLTypeCode.WTCSQLServer;
             // Runs every 5 minutes, with no runtime limit, and only return code 0 counts as
             // normal.
-            iNIWatchTask.IntervalSeconds = 5*60;
-            iNIWatchTask.UseReturnCodeCheck = true;
-            iNIWatchTask.NormalCodeList.Clear();
-            iNIWatchTask.NormalCodeList.Add(0);
-            iNIWatchTask.MaximumRuntimeSeconds = -1;
-            inINIWatchSRV.InstallTask(iNIWatchTask);
-            return iNIWatchTask;
+            iniWatchTask.IntervalSeconds = 5*60;
+            iniWatchTask.UseReturnCodeCheck = true;
+            iniWatchTask.NormalCodeList.Clear();
+            iniWatchTask.NormalCodeList.Add(0);
+            iniWatchTask.MaximumRuntimeSeconds = -1;
+            inINIWatchSRV.InstallTask(iniWatchTask);
+            return iniWatchTask;
         }
 
         public static void Uninstall(INIWatchSRV inINIWatchSRV) {
@@ -109,7 +109,7 @@ namespace lorrevia.com.UCS.Watch {
                 // An empty database name means every database on the server is listed through
                 // master and then checked in turn.
                 if (iniSQLConnection.DBName.Length == 0) {
-                    iniSQLConnection.DoingDBName = "master";         //DB List Master
+                    iniSQLConnection.DoingDBName = INISQLConnection.c_SQLServer_SystemDB_master;         //DB List Master
                     string[] dbNames = doGetDBNames(iniSQLConnection);
 
                     if (StateOfStopDemand) {
@@ -190,12 +190,12 @@ namespace lorrevia.com.UCS.Watch {
         }
 
         private String[] doGetDBNames(INISQLConnection inINISQLConnection) {
-            SQLGetDBNames SQLDBNames = new SQLGetDBNames(this, inINISQLConnection);
-            if (SQLDBNames.DoSQL() == false) {
+            SQLGetDBNames sqlGetDBNames = new SQLGetDBNames(this, inINISQLConnection);
+            if (sqlGetDBNames.DoSQL() == false) {
                 return null;
             }
 
-            return SQLDBNames.DBNames;
+            return sqlGetDBNames.DBNames;
         }
 
         private void doSQLServerWatch(INISQLConnection inINISQLConnection) {
@@ -205,8 +205,8 @@ namespace lorrevia.com.UCS.Watch {
                 return;
             }
 
-            SQLServer_DBSpace SQLSQLServer_DBSpace = new SQLServer_DBSpace(this, inINISQLConnection);
-            if (SQLSQLServer_DBSpace.DoSQL() == false) {
+            SQLServer_DBSpace sqlServer_DBSpace = new SQLServer_DBSpace(this, inINISQLConnection);
+            if (sqlServer_DBSpace.DoSQL() == false) {
                 return;
             }
 
@@ -219,8 +219,8 @@ namespace lorrevia.com.UCS.Watch {
 
                 inINISQLConnection.DoingQueryName = iniSQLQuery.QueryCD;
                 if (iniSQLQuery.DBName.Length == 0 || iniSQLQuery.DBName == inINISQLConnection.DoingDBName) {
-                    SQLQuery SQLQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
-                    SQLQuery.DoSQL();
+                    SQLQuery sqlQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
+                    sqlQuery.DoSQL();
                 }
             }
         }
@@ -228,8 +228,8 @@ namespace lorrevia.com.UCS.Watch {
         private void doAzureWatch(INISQLConnection inINISQLConnection) {
             inINISQLConnection.DoingQueryName = inINISQLConnection.DBSpaceMonitorQueryCD;
 
-            SQLAzure_DBSize SQLSQLAzure_DBSize = new SQLAzure_DBSize(this,inINISQLConnection);
-            if (SQLSQLAzure_DBSize.DoSQL() == false) {
+            SQLAzure_DBSize sqlAzure_DBSize = new SQLAzure_DBSize(this,inINISQLConnection);
+            if (sqlAzure_DBSize.DoSQL() == false) {
                 return;
             }
 
@@ -239,8 +239,8 @@ namespace lorrevia.com.UCS.Watch {
 
             // The size found in the first step is passed on, so both steps must succeed in this
             // order.
-            SQLAzure_DBSpace SQLAzure_DBSpace = new SQLAzure_DBSpace(this,inINISQLConnection,-1,SQLSQLAzure_DBSize.MaximumDBSize);
-            if (SQLAzure_DBSpace.DoSQL() == false) {
+            SQLAzure_DBSpace sqlAzure_DBSpace = new SQLAzure_DBSpace(this,inINISQLConnection,-1,sqlAzure_DBSize.MaximumDBSize);
+            if (sqlAzure_DBSpace.DoSQL() == false) {
                 return;
             }
 
@@ -251,8 +251,8 @@ namespace lorrevia.com.UCS.Watch {
 
                 inINISQLConnection.DoingQueryName = iniSQLQuery.QueryCD;
                 if (iniSQLQuery.DBName.Length == 0 || iniSQLQuery.DBName == inINISQLConnection.DoingDBName) {
-                    SQLQuery SQLQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
-                    SQLQuery.DoSQL();
+                    SQLQuery sqlQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
+                    sqlQuery.DoSQL();
                 }
             }
         }
@@ -260,8 +260,8 @@ namespace lorrevia.com.UCS.Watch {
         private void doRDSWatch(INISQLConnection inINISQLConnection) {
             inINISQLConnection.DoingQueryName = inINISQLConnection.DBSpaceMonitorQueryCD;
 
-            SQLRDS_DBSpace sqlrdsDbSpace = new SQLRDS_DBSpace(this,inINISQLConnection);
-            if (sqlrdsDbSpace.DoSQL() == false) {
+            SQLRDS_DBSpace sqlRDS_DBSpace = new SQLRDS_DBSpace(this,inINISQLConnection);
+            if (sqlRDS_DBSpace.DoSQL() == false) {
                 return;
             }
 
@@ -272,8 +272,8 @@ namespace lorrevia.com.UCS.Watch {
 
                 inINISQLConnection.DoingQueryName = iniSQLQuery.QueryCD;
                 if (iniSQLQuery.DBName.Length == 0 || iniSQLQuery.DBName == inINISQLConnection.DoingDBName) {
-                    SQLQuery SQLQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
-                    SQLQuery.DoSQL();
+                    SQLQuery sqlQuery = new SQLQuery(this, inINISQLConnection, iniSQLQuery);
+                    sqlQuery.DoSQL();
                 }
             }
         }
