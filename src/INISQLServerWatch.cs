@@ -428,10 +428,8 @@ namespace lorrevia.com.UCS.Watch
 			// configured byte count is used as is.
 			if (this.INISQLConnection.AutoSizing_DBMaximumSize)
 			{
-				string ServiceObjective;
-				long MaximumDBSize;
-				SQLCommon.GetAzureMaximumSize(inSqlConnection, this.INISQLConnection.DBSpaceMonitorCommandTimeoutSeconds, this.INISQLConnection.DoingDBName, out ServiceObjective, out MaximumDBSize);
-				m_MaximumDBSize = MaximumDBSize;
+				string edition;
+				SQLCommon.GetAzureMaximumSize(inSqlConnection, this.INISQLConnection.DBSpaceMonitorCommandTimeoutSeconds, this.INISQLConnection.DoingDBName, out edition, out m_MaximumDBSize);
 			}
 			else
 			{
@@ -458,23 +456,23 @@ namespace lorrevia.com.UCS.Watch
 
 		public override void DoAccess(SqlConnection inSqlConnection)
 		{
-			long AvailabeSpace;
-			long UsedSized;
-			string QueryString;
-			int RecordCount;
-			long PreparationsTime;
-			SQLCommon.GetDBSpace(inSqlConnection, this.INISQLConnection.DBSpaceMonitorCommandTimeoutSeconds, out AvailabeSpace, out UsedSized, out QueryString, out RecordCount, out PreparationsTime);
+			long allocateSizeBytes;
+			long usedSizeBytes;
+			string queryString;
+			int resultCount;
+			long accessMilliSeconds;
+			SQLCommon.GetDBSpace(inSqlConnection, this.INISQLConnection.DBSpaceMonitorCommandTimeoutSeconds, out allocateSizeBytes, out usedSizeBytes, out queryString, out resultCount, out accessMilliSeconds);
 			
 			// -1 means no allocated size was supplied, so the space reported by the server is used
 			// instead; any other value is kept as given.
 			if (m_AllocatedDBSize == -1)
 			{
-				m_AllocatedDBSize = AvailabeSpace;
+				m_AllocatedDBSize = allocateSizeBytes;
 			}
 			// The space figures and the query that produced them are saved as two separate monitor
 			// files.
-			new MNTDBSpace(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, m_MaximumDBSize, m_AllocatedDBSize, UsedSized).SaveUCSMonitorFile();
-			new MNTDBQuery(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, this.INISQLConnection.DBSpaceMonitorQueryCD, QueryString, RecordCount, PreparationsTime, string.Empty).SaveUCSMonitorFile();
+			new MNTDBSpace(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, m_MaximumDBSize, m_AllocatedDBSize, usedSizeBytes).SaveUCSMonitorFile();
+			new MNTDBQuery(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, this.INISQLConnection.DBSpaceMonitorQueryCD, queryString, resultCount, accessMilliSeconds, string.Empty).SaveUCSMonitorFile();
 		}
 	}
 
@@ -581,14 +579,14 @@ namespace lorrevia.com.UCS.Watch
 
 		public override void DoAccess(SqlConnection inSqlConnection)
 		{
-			int RecordCount;
-			long PreparationsTime;
-			// The record count and preparation time from the run are passed on to the monitor file
+			int resultCount;
+			long accessMilliSeconds;
+			// The result count and access time from the run are passed on to the monitor file
 			// with the query code and text.
-			SQLCommon.Query(inSqlConnection, m_INISQLQuery.CommandTimeoutSeconds, m_INISQLQuery.Querys, out RecordCount, out PreparationsTime);
+			SQLCommon.Query(inSqlConnection, m_INISQLQuery.CommandTimeoutSeconds, m_INISQLQuery.Querys, out resultCount, out accessMilliSeconds);
 
 			//UCSMonitor
-			new MNTDBQuery(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, m_INISQLQuery.QueryCD, m_INISQLQuery.QueryString, RecordCount, PreparationsTime, string.Empty).SaveUCSMonitorFile();
+			new MNTDBQuery(WatcherTypeCode.SQLServer, this.INISQLConnection.NodeID, this.INISQLConnection.DoingDBName, m_INISQLQuery.QueryCD, m_INISQLQuery.QueryString, resultCount, accessMilliSeconds, string.Empty).SaveUCSMonitorFile();
 		}
 	}
 }
