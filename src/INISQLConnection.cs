@@ -807,9 +807,9 @@ namespace lorrevia.com.UCS.Watch
                 // A connection string that matches this exact text is replaced with the newer
                 // template, which adds the port and encryption. Any other text, even with one
                 // character changed, is kept as saved.
-                if (m_ConnectionString == "Application Name=AppBridge;Data Source=%FQDN%;Database=%DBName%;Persist Security Info=false;User ID=%UserCD%;Password=%Password%;Connection Timeout=%Timeout%;")
+                if (m_ConnectionString == INISQLServerWatch.c_DefaultConnectionString_SQLAuth_Ver0102)
                 {
-                    m_ConnectionString = "Application Name=AppBridgeMonitor;Server=tcp:%FQDN%,%Port%;Database=%DBName%;User ID=%UserCD%;Password=%Password%;Trusted_Connection=False;Encrypt=True;Connection Timeout=%Timeout%;";
+                    m_ConnectionString = INISQLServerWatch.c_DefaultConnectionString_Azure_Ver0103;
                 }
                 m_ConnectionTimeoutSeconds = int.Parse(tempSTRX[10]);
                 m_AutoSizing_DBMaximumSize = bool.Parse(tempSTRX[11]);

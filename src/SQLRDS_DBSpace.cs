@@ -37,7 +37,7 @@ namespace lorrevia.com.UCS.Watch
 
             string rowsDBName;
             if (INISQLConnection.WatchTransactionLog) {
-                rowsDBName = INISQLConnection.RowsDBName.Replace("%DBName%", INISQLConnection.DoingDBName);
+                rowsDBName = INISQLConnection.RowsDBName.Replace(INISQLConnection.c_ReplaceDBName, INISQLConnection.DoingDBName);
             } else {
                 rowsDBName = INISQLConnection.DoingDBName;
             }

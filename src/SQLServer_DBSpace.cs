@@ -52,7 +52,7 @@ namespace lorrevia.com.UCS.Watch
 
             string rowsDBName;
             if (INISQLConnection.WatchTransactionLog) {
-                rowsDBName = INISQLConnection.RowsDBName.Replace("%DBName%", INISQLConnection.DoingDBName);
+                rowsDBName = INISQLConnection.RowsDBName.Replace(INISQLConnection.c_ReplaceDBName, INISQLConnection.DoingDBName);
             } else {
                 rowsDBName = INISQLConnection.DoingDBName;
             }
@@ -77,14 +77,14 @@ namespace lorrevia.com.UCS.Watch
             // Without a usage figure for this database, the log is reported as fully used.
             // Otherwise, a 1,048,576-byte log at 25% used gives 262,144 bytes.
             long logUsedSizeBytes = logAllocateSizeBytes;
-            SQLLogSpace_Member SQLLogSpace_Member = SQLLogSpace.GetSQLLogSpace_Member(INISQLConnection.DoingDBName);
-            if (SQLLogSpace_Member == null) {
+            SQLLogSpace_Member sqlLogSpace_Member = SQLLogSpace.GetSQLLogSpace_Member(INISQLConnection.DoingDBName);
+            if (sqlLogSpace_Member == null) {
                 WTCSQLServer.LogWriterForWTC.WriteLogWarningMessage(4000, new String[]{INISQLConnection.DoingDBName});
             } else {
-                logUsedSizeBytes = (long)((logUsedSizeBytes * SQLLogSpace_Member.LogUsedPercent) / 100D);
+                logUsedSizeBytes = (long)((logUsedSizeBytes * sqlLogSpace_Member.LogUsedPercent) / 100D);
             }
 
-            string logDBName = INISQLConnection.LogDBName.Replace("%DBName%", INISQLConnection.DoingDBName);
+            string logDBName = INISQLConnection.LogDBName.Replace(INISQLConnection.c_ReplaceDBName, INISQLConnection.DoingDBName);
             new MNTDBSpace(WatcherTypeCode.SQLServerWatchAgent, INISQLConnection.NodeID, logDBName, logMaxSizeBytes, logAllocateSizeBytes, logUsedSizeBytes).SaveUCSMonitorFile();
         }
 
