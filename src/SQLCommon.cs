@@ -120,8 +120,8 @@ namespace lorrevia.com.UCS.Watch {
                     // unlimited. Example: a 100 GB drive holds about 13.1 million 8 KB pages, so a
                     // larger max_size becomes -1.
                     if (max_size != -1) {
-                        long pageSize = doGetDrivePageSize(sqlDataReader);
-                        if ((pageSize != -1) && (max_size > pageSize)) {
+                        long drivePageCount = doGetDrivePageCount(sqlDataReader);
+                        if ((drivePageCount != -1) && (max_size > drivePageCount)) {
                             max_size = -1;
                         }
                     }
@@ -169,7 +169,7 @@ namespace lorrevia.com.UCS.Watch {
         /// visible from this machine or the drive cannot be read. A path that fails the check
         /// throws instead.
         /// </summary>
-        private static long doGetDrivePageSize(SqlDataReader inSqlDataReader) {
+        private static long doGetDrivePageCount(SqlDataReader inSqlDataReader) {
             FileInfo dataFileInfo;
 
             if (FileControl.CheckFilePath(inSqlDataReader["physical_name"].ToString(), out dataFileInfo) != CheckPathResultCode.OK) {
